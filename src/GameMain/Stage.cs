@@ -66,10 +66,10 @@ namespace Misile
         private  int    EnBaseY;        // 計算された相手陣地の座標
         private  int    EnBaseX;
         private  string GameMessage;    // ゲーム内の状況を通知するメッセージ
-        private  Microsoft.Xna.Framework.Graphics.Color NetBtnCol;  // Networkボタンの色
-        private  Microsoft.Xna.Framework.Graphics.Color RstBtnCol;  // リセットボタンの色
-        private  Microsoft.Xna.Framework.Graphics.Color FireBtnCol; // 発射ボタンの色
-        private  Microsoft.Xna.Framework.Graphics.Color CnclBtnCol; // キャンセルボタンの色
+        private  Microsoft.Xna.Framework.Color NetBtnCol;  // Networkボタンの色
+        private  Microsoft.Xna.Framework.Color RstBtnCol;  // リセットボタンの色
+        private  Microsoft.Xna.Framework.Color FireBtnCol; // 発射ボタンの色
+        private  Microsoft.Xna.Framework.Color CnclBtnCol; // キャンセルボタンの色
         private  bool   DisConMsg;      // 切断されたというメッセージ
 
         private  int    Radian;         // 角度
@@ -808,7 +808,7 @@ namespace Misile
             byte CollRtn = 0;
             for (int i = 0; i < 3; i++)
             {
-                byte TmpRtn = ball[i].Update(gameTime, ref Mnt, ref SMnt);
+                byte TmpRtn = (byte)ball[i].Update(gameTime, ref Mnt, ref SMnt);
                 if ((TmpRtn & NORMAL_BOMB) == NORMAL_BOMB)
                 {
                     soundBank.PlayCue("bakuhatu01");
