@@ -175,10 +175,10 @@ namespace Misile
                 }
 
                 //爆弾の当たり判定
-                ExpPnt.X = (BallPnt.X / BASE_BOMB) + (((BallPnt.X % BASE_BOMB) < (BASE_BOMB >> 1)) ? 0 : 1);
-                ExpPnt.Y = (BallPnt.Y / BASE_BOMB) + (((BallPnt.Y % BASE_BOMB) < (BASE_BOMB >> 1)) ? 0 : 1);
-                SExpPnt.X = (SBallPnt.X / BASE_BOMB) + (((SBallPnt.X % BASE_BOMB) < (BASE_BOMB >> 1)) ? 0 : 1);
-                SExpPnt.Y = (SBallPnt.Y / BASE_BOMB) + (((SBallPnt.Y % BASE_BOMB) < (BASE_BOMB >> 1)) ? 0 : 1);
+                ExpPnt.X = (BallPnt.X / 16) + (((BallPnt.X % 16) < 8) ? 0 : 1);
+                ExpPnt.Y = (BallPnt.Y / 16) + (((BallPnt.Y % 16) < 8) ? 0 : 1);
+                SExpPnt.X = (SBallPnt.X / 16) + (((SBallPnt.X % 16) < 8) ? 0 : 1);
+                SExpPnt.Y = (SBallPnt.Y / 16) + (((SBallPnt.Y % 16) < 8) ? 0 : 1);
                 if ((Master && (ExpPnt.X >= 0 && ExpPnt.X < 50 && ExpPnt.Y >= 0 && ExpPnt.Y < 38)) || (!Master && (SExpPnt.X >= 0 && SExpPnt.X < 50 && SExpPnt.Y >= 0 && SExpPnt.Y < 38)))
                 {
                     byte Map = Master ? Mnt[ExpPnt.X, ExpPnt.Y] : SMnt[SExpPnt.X, SExpPnt.Y];
@@ -191,13 +191,13 @@ namespace Misile
                         {
                             Mnt[ExpPnt.X, ExpPnt.Y] = 0;
                             SMnt[49 - ExpPnt.X, ExpPnt.Y] = 0;
-                            return 6;           //アバタ初期位置に配置の選択画面へ移行
+                            return NORMAL_BOMB | ABOMB_GET;  //核爆弾券ゲット
                         }
                         if (Map == 5 && Master)
                         {
                             Mnt[ExpPnt.X, ExpPnt.Y] = 0;
                             SMnt[49 - ExpPnt.X, ExpPnt.Y] = 0;
-                            return 10;          //3連サインに移行
+                            return NORMAL_BOMB | THREE_GET;  //3連サインに移行
                         }
                         return (NORMAL_BOMB);
                     }
@@ -208,7 +208,7 @@ namespace Misile
                         StarCnt = 1;
                         Flying = false;
                         if (Master)
-                            return (48);
+                            return (BASE_BOMB | GAME_WIN);
                         else
                             return (BASE_BOMB);
                     }
@@ -220,7 +220,7 @@ namespace Misile
                         if (Master)
                             return (BASE_BOMB);
                         else
-                            return (48);
+                            return (BASE_BOMB | GAME_WIN);
                     }
                 }
                 return (FLYING);
@@ -231,7 +231,7 @@ namespace Misile
         {
             if (Flying)
             {
-                spriteBatch.Draw(im["Ball"], new Rectangle(BallPnt.X, BallPnt.Y, BASE_BOMB, BASE_BOMB), Color.White);
+                spriteBatch.Draw(im["Ball"], new Rectangle(BallPnt.X, BallPnt.Y, 16, 16), Color.White);
             }
             if (ExpCnt > 0 && ExpCnt < 60)
             {
