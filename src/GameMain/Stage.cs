@@ -430,7 +430,7 @@ namespace Misile
                     }
                     if(
                         ( mouseState.X >NetRect.X ) && 
-                        ( mouseState.X < NetRect.X + ResetRect.Width  )
+                        ( mouseState.X < NetRect.X + NetRect.Width  )
                     )
                     {
                         if( NetBtnEnable )
@@ -470,7 +470,7 @@ namespace Misile
                 ThreeMode = ThreeModeReady;
                 ThreeModeReady = false;
             }
-            else if(InReq == SLAVE_FIRE_END ||InReq ==  SLAVE_FIRE_END+1)
+            else if(InReq == SLAVE_FIRE_END ||InReq ==  WIND_REQ)
             {
                 udpNetwork.Request = IDLE;
                 EnThreeMode = false;
