@@ -160,16 +160,12 @@ namespace Misile
             // 爆発アニメーション素材
             for (int i = 0; i < 60; i++)
             {
-                string str1 = @"Explosion\exp" + string.Format("{0:D4}", i + 1);
-                string str2 = ("Exp" + i);
-                im.Load(Content.Load<Texture2D>(str1), str2);
+                im.Load(Content.Load<Texture2D>(@"Explosion\exp" + string.Format("{0:D4}", i + 1)), "Exp" + i);
             }
             // ボールの星アニメーション素材
             for (int i = 0; i < 60; i++)
             {
-                string str3 = @"Star\star" + string.Format("{0:D4}", i + 1);
-                string str4 = ("Star" + i);
-                im.Load(Content.Load<Texture2D>(str3), str4);
+                im.Load(Content.Load<Texture2D>(@"Star\star" + string.Format("{0:D4}", i + 1)), "Star" + i);
             }
             // 初期化
             Initialize();
@@ -498,7 +494,7 @@ namespace Misile
                     else if (data == 19) { data = 18; }      // 陣地データ
                     Mnt[49 - i, j] = data;
                     if (data == 14) {EnBaseY = (j-1)*16;EnBaseX = 49 - i;}
-                    if (data == 16) { MyBaseY = (j-1)*16;; MyBaseX = 49 - i;}
+                    if (data == 16) { MyBaseY = (j-1)*16; MyBaseX = 49 - i;}
                 }
             }
             for (int i = 0; i < 3; i++)
@@ -723,11 +719,10 @@ namespace Misile
                 ExCnt[0] = ball[0].ExpCnt;
                 ExCnt[1] = ball[1].ExpCnt;
                 ExCnt[2] = ball[2].ExpCnt;
-            int[] iarray = ExCnt;
-            int ExPCnt = iarray[0]|iarray[1]|iarray[2];
+            int ExPCnt = ExCnt[0]|ExCnt[1]|ExCnt[2];
             for (int i = 0; i < 3; i++)
             {
-                if (((iarray[i] == 2) && BaseExp) ||(iarray[i]==30))          // 陣地破壊要求がある場合のみ
+                if (((ExCnt[i] == 2) && BaseExp) ||(ExCnt[i]==30))          // 陣地破壊要求がある場合のみ
                 {
                     BlockRemove(i);
                 }
