@@ -200,7 +200,7 @@ namespace Misile
                 ball[i] = new Ball();       // ボールクラスインスタンス生成
             }
         }
-        private  void SetWindow()   // 3つのエリアの風速を設定
+        private  void SetWind()   // 3つのエリアの風速を設定
         {
             for (int  i = 0; i < 3; i++) 
             {
@@ -532,7 +532,7 @@ namespace Misile
             if (GeneralCnt > 0) { GeneralCnt++; }
            if (udpNetwork.Request == RESET)        // 地形生成
             {
-               SetWindow();
+               SetWind();
                 MakeMountain();
                 udpNetwork.Request = IDLE;
            }

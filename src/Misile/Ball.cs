@@ -41,7 +41,7 @@ namespace Misile
         int BaseY;        //初速のYを求めるための定数
 
         //爆破だけじゃなく爆弾リセットも兼ねてる
-        private void ExlosionCounter()
+        private void ExplosionCounter()
         {
             if (ExpCnt > 0)
                 ++ExpCnt;
@@ -139,7 +139,7 @@ namespace Misile
         }
         public int Update(GameTime gameTime, ref byte[,] Mnt, ref byte[,] SMnt)
         {
-            ExlosionCounter();
+            ExplosionCounter();
             if (Flying)
             {
                 //爆弾の高さに応じて風速を選ぶ
@@ -164,7 +164,7 @@ namespace Misile
                     SBallPnt.X -= (int)((VPower * PReduce) * Math.Cos(VRadian * Math.PI / 180) - LowVRate * 0.05);
                     SBallPnt.Y = BallPnt.Y;
                 }
-                BTime++;    //计时器++
+                BTime++;    //時間++
 
                 //爆弾が場外判定
                 if ((Master && (BallPnt.X > 850 || BallPnt.X < -50 || BallPnt.Y > 700)) ||

@@ -27,9 +27,9 @@ namespace Misile
             data.Add(key, Texture2D.FromFile(device, path));
         }
 
-        public void Load(Texture2D txture, string key)
+        public void Load(Texture2D texture, string key)
         {
-            data.Add(key, txture);
+            data.Add(key, texture);
         }
 
         public void Delete(string key)
