@@ -803,7 +803,7 @@ namespace Misile
             byte CollRtn = 0;
             for (int i = 0; i < 3; i++)
             {
-                byte TmpRtn = (byte)ball[i].Update(gameTime, ref Mnt, ref SMnt);
+                byte TmpRtn = ball[i].Update(gameTime, ref Mnt, ref SMnt);
                 if ((TmpRtn & NORMAL_BOMB) == NORMAL_BOMB)
                 {
                     soundBank.PlayCue("bakuhatu01");

@@ -137,7 +137,7 @@ namespace Misile
             Flying = true;      //発射していい
             BTime = 0;          //爆弾の移動時間
         }
-        public int Update(GameTime gameTime, ref byte[,] Mnt, ref byte[,] SMnt)
+        public byte Update(GameTime gameTime, ref byte[,] Mnt, ref byte[,] SMnt)
         {
             ExplosionCounter();
             if (Flying)
